@@ -64,6 +64,7 @@ namespace Galvira.Utils {
         }
 
         public static void DebugMsg(string sMsg) {
+            OutputDebugStringA(sMsg);
         }
 
 		public static string getHttpResponse(string postData, string URLValue) {

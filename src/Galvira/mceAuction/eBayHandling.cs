@@ -44,6 +44,7 @@ namespace Galvira.mceAuction
 		        seBayCertificate = "PRODUCTION_CERT_ID_PLACEHOLDER";
 			    sBayAPICallURL = "https://api.ebay.com/ws/api.dll";
 		    }
+		    sBayAPICallURL = RegistryUtil.ReadFromRegistry(Registry.LocalMachine, "Software\\Galvira\\mceAuction", "eBayAPIUrl", sBayAPICallURL);
 		    // The database file name is appended directly to InstallDir, so that registry value
 		    // has to end with a path separator.
 		    mobjSysDataConn = new OleDbConnection("Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + RegistryUtil.ReadFromRegistry(Registry.LocalMachine, "Software\\Galvira\\mceAuction", "InstallDir", "") + "sysdata.mdb");
