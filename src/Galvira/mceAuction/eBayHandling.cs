@@ -275,10 +275,10 @@ namespace Galvira.mceAuction
                                     else if (iHighBidder > getValue("oldplaceInDutch", sUserID, bidItem.SelectSingleNode("ItemID").InnerText))
                                     { // got an outbid
                                         updateValue("oldplaceInDutch", sUserID, bidItem.SelectSingleNode("ItemID").InnerText, iHighBidder);
-                                        // bidListOutbids works as a once-only flag. An outbid
-                                        // alert is raised only while it is still -1. It is set
-                                        // back to 0 when the user leads again, and since 0 is not
-                                        // -1, no new alert follows later.
+                                        // bidListOutbids is 1 once the user has been alerted.
+                                        // Here the alert is raised only while it is still -1, so
+                                        // a multi-quantity item is alerted once; single-item
+                                        // auctions below alert unless it is 1, and leading sets 0.
                                         if (getValue("bidListOutbids", sUserID, bidItem.SelectSingleNode("ItemID").InnerText, -1) == -1) {
                                             updateValue("bidListOutbids", sUserID, bidItem.SelectSingleNode("ItemID").InnerText, 1);
                                             // Only one alert message is kept. When a second alert
@@ -322,7 +322,7 @@ namespace Galvira.mceAuction
                             string sHighBidder = xnHighBidder.InnerText;
                             if (sHighBidder != sUserID) 
                             {
-                                if (getValue("bidListOutbids", sUserID, bidItem.SelectSingleNode("ItemID").InnerText, -1) == -1) {
+                                if (getValue("bidListOutbids", sUserID, bidItem.SelectSingleNode("ItemID").InnerText, -1) != 1) {
                                     updateValue("bidListOutbids", sUserID, bidItem.SelectSingleNode("ItemID").InnerText, 1);
                                     if (sAlertItemID == "") {
                                         sAlertMessage = getTranslation("$1 got outbid in auction \"$2\".", sDisplayname, bidItem.SelectSingleNode("Title").InnerText);
