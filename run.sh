@@ -7,12 +7,15 @@ packages="mono-devel libmono-sqlite4.0-cil libmono-system-windows-forms4.0-cil c
 dpkg -s $packages >/dev/null 2>&1 || { apt-get update -qq; DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null; }
 run=$PWD/.run
 mkdir -p "$run"
-[ -f "$run/cert.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
-    -addext subjectAltName=DNS:localhost -keyout "$run/key.pem" -out "$run/cert.pem" 2>/dev/null
-cert-sync --user "$run/cert.pem" >/dev/null
+# One certificate for localhost for this user, trusted for Mono, whatever the checkout.
+certs=$HOME/.config/mceauction
+mkdir -p "$certs"
+[ -f "$certs/cert.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
+    -addext subjectAltName=DNS:localhost -keyout "$certs/key.pem" -out "$certs/cert.pem" 2>/dev/null
+cert-sync --user "$certs/cert.pem" >/dev/null
 
 serve() { # serve DATA PORT: the stand-in server, stopped when this script ends
-    python3 stubs/server.py "$1" "$2" "$run/cert.pem" "$run/key.pem" &
+    python3 stubs/server.py "$1" "$2" "$certs/cert.pem" "$certs/key.pem" &
     trap "kill $!" EXIT
     until python3 -c "import socket; socket.create_connection(('localhost', $2))" 2>/dev/null; do sleep 0.2; done
 }
