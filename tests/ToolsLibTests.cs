@@ -16,7 +16,7 @@ public class ToolsLibTests {
     }
 
     [Fact]
-    public void getHttpResponsePostsAndReturnsTheAnswer() {
+    public void getHttpResponsePostsAndReturnsTheAnswerOrThrows() {
         HttpListener listener = new HttpListener();
         listener.Prefixes.Add("http://localhost:8399/");
         listener.Start();
@@ -28,6 +28,6 @@ public class ToolsLibTests {
         });
         Assert.Equal("POST application/x-www-form-urlencoded a=1&b=2", ToolsLib.getHttpResponse("a=1&b=2", "http://localhost:8399/"));
         listener.Stop();
-        Assert.Equal("", ToolsLib.getHttpResponse("a=1", "http://localhost:8399/"));
+        Assert.Throws<WebException>(() => ToolsLib.getHttpResponse("a=1", "http://localhost:8399/"));
     }
 }

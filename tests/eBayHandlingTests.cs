@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Galvira.mceAuction;
 using Xunit;
 
@@ -62,16 +63,25 @@ public class eBayHandlingTests {
 
         Env.Settings("CUID=C9");
         Assert.Null(Check(new eBayHandling(), Env.Item("4", "Chinese", "carol", 3, "'watchers': ['alice']")));
+
+        // An account without a token fails its check; the next account is checked all the same.
+        Env.Settings();
+        Env.Data(Env.Item("5", "Chinese", "carol", 3, "'watchers': ['bob']"));
+        string data = Environment.GetEnvironmentVariable("MCEAUCTION_DATA");
+        File.WriteAllText(data, File.ReadAllText(data).Replace("token-a", ""));
+        ebay = new eBayHandling();
+        Assert.True(ebay.UpdateStatus());
+        Assert.Equal("5", ebay.sAlertItemID);
     }
 
     [Fact]
-    public void SettingsThatStopACheckAskNoServer() {
+    public void SettingsThatStopACheckOrAnUnreachableServerGiveNoAlert() {
         string item = Env.Item("1", "Chinese", "carol", 3, "'watchers': ['alice']");
         Env.Settings("ServerUrl=localhost:1", "eBayAPIUrl=https://localhost:1/");
-        Assert.ThrowsAny<Exception>(() => Check(new eBayHandling(), item));
-        Env.Settings("ServerUrl=localhost:1", "eBayAPIUrl=https://localhost:1/", "NotificationsEnabled=0");
         Assert.Null(Check(new eBayHandling(), item));
-        Env.Settings("ServerUrl=localhost:1", "eBayAPIUrl=https://localhost:1/", "NotifyBeforeEndBuy=0", "NotifyBeforeEndSell=0", "NotifyOutbid=0");
+        Env.Settings("NotificationsEnabled=0");
+        Assert.Null(Check(new eBayHandling(), item));
+        Env.Settings("NotifyBeforeEndBuy=0", "NotifyBeforeEndSell=0", "NotifyOutbid=0");
         Assert.Null(Check(new eBayHandling(), item));
     }
 

@@ -69,6 +69,7 @@ namespace Galvira.Utils {
 
 		public static string getHttpResponse(string postData, string URLValue) {
 			StringBuilder sb = new StringBuilder();
+			HttpWebResponse webresponse = null;
 			try {
 				ASCIIEncoding encoding = new ASCIIEncoding();
 
@@ -81,7 +82,7 @@ namespace Galvira.Utils {
 				stream.Write(bytes, 0, bytes.Length);
 				stream.Close();
 
-				HttpWebResponse webresponse = (HttpWebResponse)webrequest.GetResponse();
+				webresponse = (HttpWebResponse)webrequest.GetResponse();
 				Stream receiveStream = webresponse.GetResponseStream();
 				Encoding encode = System.Text.Encoding.GetEncoding("utf-8");
 				StreamReader sr = new StreamReader(receiveStream, encode);
@@ -95,6 +96,9 @@ namespace Galvira.Utils {
 				receiveStream.Close();
 			}
 			catch {
+				// The caller gets the failure, not an empty or partial answer.
+				if (webresponse != null) webresponse.Close();
+				throw;
 			}
 			return sb.ToString();
 		}

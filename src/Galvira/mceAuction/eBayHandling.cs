@@ -81,7 +81,7 @@ namespace Galvira.mceAuction
 		    Stream	requestStream;
 		    Stream	responseStream;
 		    StreamReader streamRead;
-		    HttpWebResponse  httpWRes;
+		    HttpWebResponse  httpWRes = null;
 		    
 		    try
 		    {
@@ -149,6 +149,7 @@ namespace Galvira.mceAuction
 		    }
 		    catch (Exception ex)
 		    {
+		        if (httpWRes != null) httpWRes.Close();
 		        ToolsLib.LogStr("Exception in makeeBayAPICall: " + ex.Message);
 		    }
 		    return retValue;
@@ -191,12 +192,13 @@ namespace Galvira.mceAuction
 		    if (NotifyBeforeEndBuy > 0 && NotifyBeforeEndBuy < 5) NotifyBeforeEndBuy = 5;
 		    if (NotifyBeforeEndSell > 0 && NotifyBeforeEndSell < 5) NotifyBeforeEndSell = 5;
 		
-		    // getTokens returns an empty document when the download fails, and LoadXml("") throws.
-		    // That exception is not caught here.
+		    // getTokens returns an empty document when the download fails, so no account is checked.
 		    XmlDocument userDataXML = getTokens(sUserSessionID);
 		    XmlNodeList userNodeList = userDataXML.SelectNodes(".//userdata/user");
 		
 		    foreach(XmlNode userNode in userNodeList) {
+		      // An account whose check fails is logged and skipped; the other accounts are still checked.
+		      try {
 			    // Account name and token arrive encrypted from the server and are decrypted with a
 			    // fixed key.
 			    string sToken = ToolsLib.Decrypt(userNode.SelectSingleNode("token").InnerText,"DECRYPTION_KEY_PLACEHOLDER");
@@ -213,6 +215,9 @@ namespace Galvira.mceAuction
 			        CheckISell(sUserID, sToken, sSiteID, sDisplayname);
 			        if (bMultiItemAlert) return true;
 			    }
+		      } catch (Exception e) {
+		        ToolsLib.LogStr("UpdateStatus: " + e.Message);
+		      }
 		    }
 		    return (sAlertItemID != "");
 	    }
@@ -483,11 +488,11 @@ namespace Galvira.mceAuction
 	    {
             string    strXML = "";
             XmlDocument xmlResponse = new XmlDocument();
+            HttpWebResponse tHttpWResp = null;
 
             try {
                 //   initialize Constructs
                 Stream   tResponseStream;
-                HttpWebResponse tHttpWResp;
 		        string sServerUrl = RegistryUtil.ReadFromRegistry(Registry.LocalMachine, "Software\\Galvira\\mceAuction", "ServerUrl", "auction-data.example");
 		        // The session ID taken from the CUID registry value identifies which accounts the
 		        // server returns.
@@ -517,9 +522,10 @@ namespace Galvira.mceAuction
                 tStreamRead.Close();
                 tResponseStream.Close();
             } catch (Exception tEx) {
+                if (tHttpWResp != null) tHttpWResp.Close();
                 ToolsLib.LogStr("Exception in getToken failed at Webresponse: " + tEx.Message);
             }
-            xmlResponse.LoadXml(strXML);
+            if (strXML != "") xmlResponse.LoadXml(strXML);
 		    return xmlResponse;
 
 	    }
