@@ -258,12 +258,12 @@ namespace Galvira.mceAuction
                     // follows. The end-time check below runs whatever NotifyOutbid is.
                     if (NotifyOutbid) // check only if NotifyOutbid is true
                     if (sListingType == "Dutch") { // more complex
-                        string getItemRequestParameter2 = "<ItemID>" + bidItem.SelectSingleNode("ItemID").InnerText + "</ItemID>\n";
-                        String getItemResponse2 = makeeBayAPICall("GetHighBidders", getItemRequestParameter2, sToken, sSiteID);
-                        XmlDocument itemDetailXML2 = new XmlDocument();
-                        getItemResponse2 = getItemResponse2.Replace(" xmlns=\"urn:ebay:apis:eBLBaseComponents\"", "");
-                        itemDetailXML2.LoadXml(getItemResponse2);
-                        XmlNodeList userOfferNodeList = itemDetailXML2.SelectNodes(".//BidArray/Offer/User");
+                        string highBiddersRequestParameter = "<ItemID>" + bidItem.SelectSingleNode("ItemID").InnerText + "</ItemID>\n";
+                        String highBiddersResponse = makeeBayAPICall("GetHighBidders", highBiddersRequestParameter, sToken, sSiteID);
+                        XmlDocument highBiddersXML = new XmlDocument();
+                        highBiddersResponse = highBiddersResponse.Replace(" xmlns=\"urn:ebay:apis:eBLBaseComponents\"", "");
+                        highBiddersXML.LoadXml(highBiddersResponse);
+                        XmlNodeList userOfferNodeList = highBiddersXML.SelectNodes(".//BidArray/Offer/User");
                         
                         int iHighBidder = 1;
                         if (userOfferNodeList.Count > 0) {
@@ -412,11 +412,11 @@ namespace Galvira.mceAuction
 	                // previous item's values.
 	                if (xnListType != null) sListingType = xnListType.InnerText;
 	                if (sListingType == "FixedPriceItem" || sListingType == "StoresFixedPrice" || sListingType == "Chinese" || sListingType == "Dutch") {
-                        string strLocalCall1 = "<ItemID>" + sellingItem.SelectSingleNode("ItemID").InnerText + "</ItemID>\n<DetailLevel>ItemReturnAttributes</DetailLevel>";
-                        String strLocalResponse = makeeBayAPICall("GetItem", strLocalCall1, sToken, sSiteID);
+                        string getItemRequestParameter = "<ItemID>" + sellingItem.SelectSingleNode("ItemID").InnerText + "</ItemID>\n<DetailLevel>ItemReturnAttributes</DetailLevel>";
+                        String getItemResponse = makeeBayAPICall("GetItem", getItemRequestParameter, sToken, sSiteID);
                         itemDetailXML = new XmlDocument();
-                        strLocalResponse = strLocalResponse.Replace(" xmlns=\"urn:ebay:apis:eBLBaseComponents\"", "");
-                        itemDetailXML.LoadXml(strLocalResponse);
+                        getItemResponse = getItemResponse.Replace(" xmlns=\"urn:ebay:apis:eBLBaseComponents\"", "");
+                        itemDetailXML.LoadXml(getItemResponse);
 	                }
 	                
 	                if (tsTimeLeft.TotalSeconds > 0) {
