@@ -19,7 +19,7 @@ namespace Galvira.mceAuction
 	    private string seBayApplication;
 	    private string seBayCertificate;
 	    private string sBayAPICallURL;
-	    private string sUserSessionID;
+	    private string sCUID;
 	    
 	    private bool NotifyOutbid;
 	    private int NotifyBeforeEndBuy;
@@ -55,7 +55,7 @@ namespace Galvira.mceAuction
 		        // Errors[0] assumes the OleDb exception carries at least one error record.
 		        throw new Exception("Unable to open User Database " + e.Errors[0].Message);
 		    }
-		    sUserSessionID = RegistryUtil.ReadFromRegistry(Registry.LocalMachine, "Software\\Galvira\\mceAuction", "CUID", "");
+		    sCUID = RegistryUtil.ReadFromRegistry(Registry.LocalMachine, "Software\\Galvira\\mceAuction", "CUID", "");
 	    }
 	    /// <summary>
 	    /// Wipes all stored per-item state. After this, every item is treated as new again, and
@@ -193,7 +193,7 @@ namespace Galvira.mceAuction
 		    if (NotifyBeforeEndSell > 0 && NotifyBeforeEndSell < 5) NotifyBeforeEndSell = 5;
 		
 		    // getTokens returns an empty document when the download fails, so no account is checked.
-		    XmlDocument userDataXML = getTokens(sUserSessionID);
+		    XmlDocument userDataXML = getTokens(sCUID);
 		    XmlNodeList userNodeList = userDataXML.SelectNodes(".//userdata/user");
 		
 		    foreach(XmlNode userNode in userNodeList) {
@@ -387,8 +387,8 @@ namespace Galvira.mceAuction
 	    // Check Auctions, where user is selling
 	    //
 	    private bool CheckISell(string sUserID, string sToken, string sSiteID, string sDisplayname) {
-	        int iOldBidCount = 0;
-	        int iOldQuantitySold = 0;
+	        int iBidCount = 0;
+	        int iQuantitySold = 0;
 	        string sListingType = "";
 	        XmlNode xnListType;
 	        XmlDocument itemDetailXML = null;
@@ -426,19 +426,18 @@ namespace Galvira.mceAuction
                         if (sListingType == "FixedPriceItem" || sListingType == "StoresFixedPrice" || sListingType == "Chinese") { // QuantitySold
 				            XmlNode xnQuantitySold = itemDetailXML.SelectSingleNode(".//Item/SellingStatus/QuantitySold");
 				            if (xnQuantitySold != null) { 
-					            iOldQuantitySold = ToolsLib.Val(xnQuantitySold.InnerText);
+					            iQuantitySold = ToolsLib.Val(xnQuantitySold.InnerText);
 					            if (getValue("oldQuantitySold", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText, -1) == -1) // init
-						            updateValue("oldQuantitySold", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText, iOldQuantitySold);
-						        else if (getValue("oldQuantitySold", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText) < iOldQuantitySold) // selling on auction
+						            updateValue("oldQuantitySold", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText, iQuantitySold);
+						        else if (getValue("oldQuantitySold", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText) < iQuantitySold) // selling on auction
 					                if (sAlertItemID == "") {
-					                    int stmp = iOldQuantitySold - getValue("oldQuantitySold", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText);
-						                sAlertMessage = getTranslation("$1 has sold $2 item(s) from auction \"$3\".", sDisplayname, stmp.ToString(), sellingItem.SelectSingleNode("Title").InnerText);
+						                sAlertMessage = getTranslation("$1 has sold $2 item(s) from auction \"$3\".", sDisplayname, (iQuantitySold - getValue("oldQuantitySold", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText)).ToString(), sellingItem.SelectSingleNode("Title").InnerText);
 						                sAlertItemID = sellingItem.SelectSingleNode("ItemID").InnerText;
 						                // The baseline is saved in both branches, so the same sale
 						                // is not reported again next run.
-						                updateValue("oldQuantitySold", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText, iOldQuantitySold);
+						                updateValue("oldQuantitySold", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText, iQuantitySold);
 					                } else {
-					                    updateValue("oldQuantitySold", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText, iOldQuantitySold);
+					                    updateValue("oldQuantitySold", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText, iQuantitySold);
 					                    bMultiItemAlert = true;
 					                    return true;
 					                }
@@ -446,12 +445,12 @@ namespace Galvira.mceAuction
 				        }                       
 				        if (sListingType == "Chinese" || sListingType == "Dutch") { // BidCount
 				            XmlNode xnBidCount = itemDetailXML.SelectSingleNode(".//Item/SellingStatus/BidCount");
-				            if (xnBidCount != null) iOldBidCount = ToolsLib.Val(xnBidCount.InnerText);
+				            if (xnBidCount != null) iBidCount = ToolsLib.Val(xnBidCount.InnerText);
 					        // An increase in bid count raises an alert only after a baseline
 					        // exists. The new count is then always stored, even when no alert was
 					        // raised.
 					        if (getValue("oldBidCount", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText, -1) != -1 &&
-						        getValue("oldBidCount", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText) < iOldBidCount)
+						        getValue("oldBidCount", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText) < iBidCount)
 					            if (sAlertItemID == "") {
 						            sAlertMessage = getTranslation("$1: There is a bid for your auction \"$2\".", sDisplayname, sellingItem.SelectSingleNode("Title").InnerText);
 						            sAlertItemID = sellingItem.SelectSingleNode("ItemID").InnerText;
@@ -461,7 +460,7 @@ namespace Galvira.mceAuction
 					            }
 					        // This line is skipped when the scan returns early on a multi-alert,
 					        // so that item's bid increase is reported again next run.
-					        updateValue("oldBidCount", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText, iOldBidCount);
+					        updateValue("oldBidCount", sUserID, sellingItem.SelectSingleNode("ItemID").InnerText, iBidCount);
 				        }
 				        //  Notifying about to end #
 				        if (
@@ -484,7 +483,7 @@ namespace Galvira.mceAuction
 	    }
 	
 	    // load eBay user account data
-	    private XmlDocument getTokens(string sessionID)
+	    private XmlDocument getTokens(string cuid)
 	    {
             string    strXML = "";
             XmlDocument xmlResponse = new XmlDocument();
@@ -494,9 +493,8 @@ namespace Galvira.mceAuction
                 //   initialize Constructs
                 Stream   tResponseStream;
 		        string sServerUrl = RegistryUtil.ReadFromRegistry(Registry.LocalMachine, "Software\\Galvira\\mceAuction", "ServerUrl", "auction-data.example");
-		        // The session ID taken from the CUID registry value identifies which accounts the
-		        // server returns.
-		        string strUrl = "https://" + sServerUrl + "/mceAuction/mceAuction/getsysdata.php?cuid=" + sessionID;
+		        // The CUID registry value identifies which accounts the server returns.
+		        string strUrl = "https://" + sServerUrl + "/mceAuction/mceAuction/getsysdata.php?cuid=" + cuid;
                 HttpWebRequest tHttpWReq = (HttpWebRequest)WebRequest.Create(strUrl);
                 tHttpWReq.Method = "GET";
 
@@ -576,9 +574,9 @@ namespace Galvira.mceAuction
 	    /// inserts it otherwise. The result is always true, even when the write fails and is only
 	    /// logged.
 	    /// </summary>
-	    private bool updateValue(string value, string user_id, string item_id, int val) {
+	    private bool updateValue(string sKey, string user_id, string item_id, int val) {
 		    try {
-			    string sSQL = "SELECT " + value + " FROM mceAuctionListener WHERE user_id = ? AND item_id = ?";
+			    string sSQL = "SELECT " + sKey + " FROM mceAuctionListener WHERE user_id = ? AND item_id = ?";
 			    OleDbCommand localCommand = new OleDbCommand(sSQL, mobjSysDataConn);
 			    localCommand.Parameters.AddWithValue("@user_id", user_id);
 			    localCommand.Parameters.AddWithValue("@item_id", item_id);
@@ -587,7 +585,7 @@ namespace Galvira.mceAuction
 				    OleReader.Close();
 				    // OleDb binds parameters by position, not by name, so they are added in the
 				    // same order as the "?" marks: val, then user_id, then item_id.
-				    sSQL = "UPDATE mceAuctionListener SET " + value + " = ? WHERE user_id = ? AND item_id = ?";
+				    sSQL = "UPDATE mceAuctionListener SET " + sKey + " = ? WHERE user_id = ? AND item_id = ?";
 				    localCommand = new OleDbCommand(sSQL, mobjSysDataConn);
 				    localCommand.Parameters.AddWithValue("@val", val);
 				    localCommand.Parameters.AddWithValue("@user_id", user_id);
@@ -597,7 +595,7 @@ namespace Galvira.mceAuction
 			        OleReader.Close();
 				    // On insert the parameter order flips to user_id, item_id, val to follow this
 				    // statement's column list.
-				    sSQL = "INSERT INTO mceAuctionListener (user_id, item_id, " + value + ") VALUES(?, ?, ?)";
+				    sSQL = "INSERT INTO mceAuctionListener (user_id, item_id, " + sKey + ") VALUES(?, ?, ?)";
 				    localCommand = new OleDbCommand(sSQL, mobjSysDataConn);
 				    localCommand.Parameters.AddWithValue("@user_id", user_id);
 				    localCommand.Parameters.AddWithValue("@item_id", item_id);
@@ -623,14 +621,14 @@ namespace Galvira.mceAuction
 	    //
 	    public string getTranslation(string sNative) {
 		    string sTranslated = sNative;
-		    string iLanguageColumn = RegistryUtil.ReadFromRegistry(Registry.LocalMachine, "Software\\Galvira\\mceAuction", "LanguageColumn", "2");
+		    string sLanguageColumn = RegistryUtil.ReadFromRegistry(Registry.LocalMachine, "Software\\Galvira\\mceAuction", "LanguageColumn", "2");
 		    // Column 2 holds the native text, so no lookup is needed unless Debug is set. In debug
 		    // mode the lookup also records strings that are missing.
-		    if (iLanguageColumn == "2" && RegistryUtil.ReadFromRegistry(Registry.LocalMachine, "Software\\Galvira\\mceAuction", "Debug", "0") != "1") return sNative;
+		    if (sLanguageColumn == "2" && RegistryUtil.ReadFromRegistry(Registry.LocalMachine, "Software\\Galvira\\mceAuction", "Debug", "0") != "1") return sNative;
 		    try {
 			    // Strings are keyed by their native text in resvalue2. The language column number
 			    // is concatenated from the registry.
-			    string strLocalCall1 = "SELECT resvalue" + iLanguageColumn + " FROM resstrings WHERE resvalue2=?";
+			    string strLocalCall1 = "SELECT resvalue" + sLanguageColumn + " FROM resstrings WHERE resvalue2=?";
 			    OleDbCommand localCommand = new OleDbCommand(strLocalCall1, mobjSysDataConn);
 			    localCommand.Parameters.AddWithValue("@resvalue2", sNative);
                 OleDbDataReader OleReader = localCommand.ExecuteReader();
