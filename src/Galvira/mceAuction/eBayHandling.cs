@@ -545,8 +545,8 @@ namespace Galvira.mceAuction
 		    try {
 			    // sKey is concatenated straight into the SQL. Only the user and item are bound,
 			    // positionally, in the order of the "?" marks.
-			    string strLocalCall1 = "SELECT " + sKey + " FROM mceAuctionListener WHERE user_id = ? AND item_id = ?";
-			    OleDbCommand localCommand = new OleDbCommand(strLocalCall1, mobjSysDataConn);
+			    sSQL = "SELECT " + sKey + " FROM mceAuctionListener WHERE user_id = ? AND item_id = ?";
+			    OleDbCommand localCommand = new OleDbCommand(sSQL, mobjSysDataConn);
 			    localCommand.Parameters.AddWithValue("@user_id", user_id);
 			    localCommand.Parameters.AddWithValue("@item_id", item_id);
                 OleDbDataReader OleReader = localCommand.ExecuteReader();
@@ -628,8 +628,8 @@ namespace Galvira.mceAuction
 		    try {
 			    // Strings are keyed by their native text in resvalue2. The language column number
 			    // is concatenated from the registry.
-			    string strLocalCall1 = "SELECT resvalue" + sLanguageColumn + " FROM resstrings WHERE resvalue2=?";
-			    OleDbCommand localCommand = new OleDbCommand(strLocalCall1, mobjSysDataConn);
+			    string sSQL = "SELECT resvalue" + sLanguageColumn + " FROM resstrings WHERE resvalue2=?";
+			    OleDbCommand localCommand = new OleDbCommand(sSQL, mobjSysDataConn);
 			    localCommand.Parameters.AddWithValue("@resvalue2", sNative);
                 OleDbDataReader OleReader = localCommand.ExecuteReader();
                 if (OleReader.Read()) {
@@ -639,8 +639,8 @@ namespace Galvira.mceAuction
 			        OleReader.Close();
 				    // Unknown texts are added with only the native column filled, so they can be
 				    // translated later. Until then the native text is returned.
-				    strLocalCall1 = "INSERT INTO resstrings (resvalue2) VALUES (?)";
-				    localCommand = new OleDbCommand(strLocalCall1, mobjSysDataConn);
+				    sSQL = "INSERT INTO resstrings (resvalue2) VALUES (?)";
+				    localCommand = new OleDbCommand(sSQL, mobjSysDataConn);
 				    localCommand.Parameters.AddWithValue("@resvalue2", sNative);
 				    localCommand.ExecuteNonQuery();
 			    }
