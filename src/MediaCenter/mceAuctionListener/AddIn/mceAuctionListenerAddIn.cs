@@ -68,11 +68,10 @@ namespace MediaCenter.mceAuctionListener.AddIn
 
             // Starting at 60 makes the first pass through the loop do the per-minute work
             // immediately. It is reset to 0 after each minute's work.
-            int ilooptick = 60; // to be executed immediately
+            int iSecondTicks = 60; // to be executed immediately
             // Starting at 999 makes sure the first minute tick also runs UpdateStatus at once,
             // whatever the configured interval is.
-            int ilooptick2 = 999;
-            bool balreadyalerted = false;
+            int iMinuteTicks = 999;
 
             int iInterval;
             // The value is in seconds and is passed straight to the host dialog as its auto-hide
@@ -92,8 +91,8 @@ namespace MediaCenter.mceAuctionListener.AddIn
             // pending messages, including dialog callbacks, pumped on this thread between sleeps.
             while (true) {
                 //**************************** 1 min loop *********************
-                ilooptick += 1;
-                if (ilooptick >= 60) {
+                iSecondTicks += 1;
+                if (iSecondTicks >= 60) {
 
                     // The interval is counted in whole minutes and is re-read every minute, so a
                     // registry change takes effect without restarting. Values of 1 and 2 are
@@ -102,15 +101,13 @@ namespace MediaCenter.mceAuctionListener.AddIn
                     iInterval = ToolsLib.Val(RegistryUtil.ReadFromRegistry(Registry.LocalMachine, "Software\\Galvira\\mceAuction", "MCECheckInterval", "3"));
                     if (iInterval > 0 && iInterval < 3) iInterval = 3;
 
-                    ilooptick2 += 1;
-                    if (ilooptick2 >= iInterval) {
+                    iMinuteTicks += 1;
+                    if (iMinuteTicks >= iInterval) {
 
                         ToolsLib.LogStr("calling eBayHandling.UpdateStatus");
                         // 3 minutes checker loop starts here
                         try {
-                            balreadyalerted = mobjeBayHandling.UpdateStatus();
-
-                            if (balreadyalerted == true) {
+                            if (mobjeBayHandling.UpdateStatus()) {
                                 ToolsLib.LogStr("showing notification: " + mobjeBayHandling.AlertMessage);
                                 
 
@@ -139,12 +136,12 @@ namespace MediaCenter.mceAuctionListener.AddIn
                         ToolsLib.LogStr("\tcalling eBayHandling.UpdateStatus done");
                         // The counter is reset even when UpdateStatus throws, so a failing check
                         // is retried only after a full interval and not every minute.
-                        ilooptick2 = 0;
+                        iMinuteTicks = 0;
 
                         //*************** end of a 3 minute loop ***********************
                     }
 
-                    ilooptick = 0;
+                    iSecondTicks = 0;
                     //******************** end of 60s loop *************************
                 }
                 Thread.Sleep(1000); // pause a second for CPU sparing
